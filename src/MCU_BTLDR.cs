@@ -316,8 +316,8 @@ namespace MCU_BTLDR
 
         public enumStatus fConvertElfToHex(string sExternalTool, string sElfFile,bool tfOverwrite)
         {
-            // The new file name is built by replacing the last extension. If the path has no dot,
-            // it becomes just ".hex".
+            // The new file name is built by replacing the extension of the file's own name. If
+            // that name has no dot, the extension is appended.
             string sHexFile = fReplaceExtension(sElfFile, "hex");
             string sArgument = " -O ihex \"" + sElfFile + "\" \"" + sHexFile + "\"";
 
@@ -731,11 +731,12 @@ namespace MCU_BTLDR
             string sFile,
             string sExtension)
         {
-            int iPointIndex = 0;
+            int iPointIndex = sFile.Length;
             
             for (int i=0;i<sFile.Length;i++)
             {
                 if (sFile[i] == '.') { iPointIndex = i; }                
+                if (sFile[i] == '/' || sFile[i] == '\\') { iPointIndex = sFile.Length; }
             }
             return sFile.Substring(0, iPointIndex) + "." + sExtension;
         }
