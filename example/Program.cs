@@ -24,8 +24,8 @@ namespace MCU_BTLDR.Example
             eStatus = ft.fReadHexFile(sHexFile, out List<string> lsLines);
             if (eStatus != enumStatus.Succesful) { return fFailed(eStatus); }
 
-            eStatus = ft.fParseHexLines(lsLines, enumByteOrder.STM32, true, out int iNumberBytesAdded, out List<byte> lbBinary,
-                out List<string> lsLog, out ushort usExtendedLinearAddress, out ushort usOffset, out uint uiStartLinearAddress);
+            eStatus = ft.fParseHexLines(lsLines, enumByteOrder.STM32, true, out _, out List<byte> lbBinary,
+                out List<string> lsLog, out ushort usExtendedLinearAddress, out ushort usOffset, out _);
             if (eStatus != enumStatus.Succesful) { return fFailed(eStatus); }
 
             eStatus = ft.fWriteLog(Path.ChangeExtension(sHexFile, "log"), lsLog.ToArray());
