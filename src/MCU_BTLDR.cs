@@ -411,8 +411,11 @@ namespace MCU_BTLDR
                 abLine = System.Text.Encoding.ASCII.GetBytes(sLine);
                 lbData = new List<byte>();
 
-                // The first character is not a ":". Not an intel hex File line.
-                if (abLine[0] != ':'){ return enumStatus.Error_HEX_WrongStartCode; }
+                // The first character is not a ":" (or the line is blank). Not an intel hex File line.
+                if (abLine.Length == 0 || abLine[0] != ':'){ return enumStatus.Error_HEX_WrongStartCode; }
+
+                // Too short to hold the data byte count.
+                if (abLine.Length < 3) { return enumStatus.Error_HEX_DataLineLengthWrong; }
 
                 // The ASCII is not Hex.
                 if (!fByteFromAscii(abLine, 1, out bByteCount)) { return enumStatus.Error_HEX_AsciiParsingFailed; }

@@ -103,6 +103,8 @@ namespace MCU_BTLDR.Tests
 
         [Theory]
         [InlineData(";00000001FF", enumStatus.Error_HEX_WrongStartCode)]
+        [InlineData("", enumStatus.Error_HEX_WrongStartCode)]
+        [InlineData(":", enumStatus.Error_HEX_DataLineLengthWrong)]
         [InlineData(":01000000ZZ00", enumStatus.Error_HEX_AsciiParsingFailed)]
         [InlineData(":0100000000", enumStatus.Error_HEX_DataLineLengthWrong)]
         [InlineData(":00000001FE", enumStatus.Error_HEX_ChecksumWrong)]
