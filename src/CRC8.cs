@@ -16,15 +16,15 @@ namespace MCU_BTLDR
             // The table is built again on every call. It depends only on the polynomial.
             byte[] abCrcTable = fBuildCRC8Table(ePolynomial);
             int i;
-            byte bIndex = 0;
+            byte bCrc = 0;
             for (i = 0; i < iLength; i++)
             {
                 // Uses the table to process one byte per step, most significant bit first,
                 // starting at 0 and with no final XOR.
-                bIndex = abCrcTable[(bIndex ^ abInputData[iStartIndex + i])];
+                bCrc = abCrcTable[(bCrc ^ abInputData[iStartIndex + i])];
             }
 
-            return bIndex;
+            return bCrc;
         }
 
         private byte[] fBuildCRC8Table(enumCRC8Polynomial ePolynomial)

@@ -85,7 +85,7 @@ namespace MCU_BTLDR
         /// The block size minus the command byte, two information bytes and the checksum byte: 32 -
         /// 1 - 2 - 1 = 28.
         /// </summary>
-        private int giBDataSize = 28;
+        private int giBlockDataSize = 28;
 
         private CRC8 crc8 = new CRC8();
 
@@ -131,12 +131,12 @@ namespace MCU_BTLDR
             // Number of data blocks, rounded up. Example: 100 bytes at 28 data bytes per block
             // gives 3 full blocks plus 16 bytes left, so 4 blocks. An empty binary gives no data
             // block at all.
-            iMaximumBlocks = lbBinary.Count / giBDataSize;
-            if (lbBinary.Count % giBDataSize > 0) { iMaximumBlocks++; }
+            iMaximumBlocks = lbBinary.Count / giBlockDataSize;
+            if (lbBinary.Count % giBlockDataSize > 0) { iMaximumBlocks++; }
             // Each data block takes the next counter value, so the counter keeps running over all
             // commands of the stream and wraps from 15 back to 1.
             for (i = 0; i < iMaximumBlocks; i++)
-            { lbByteStream.AddRange(fBuildCommand(eTarget,lbBinary, i*giBDataSize, usAdditionalInformation,ref bCounter)); }
+            { lbByteStream.AddRange(fBuildCommand(eTarget,lbBinary, i*giBlockDataSize, usAdditionalInformation,ref bCounter)); }
 
             abByteStream = lbByteStream.ToArray();
             return enumStatus.Succesful;
@@ -195,7 +195,7 @@ namespace MCU_BTLDR
 
         private List<Byte> fBuildCommand(
             enumTarget eTarget,
-            List<Byte> abData,
+            List<Byte> lbData,
             int iStart,
             UInt16 usAdditionalInformation,
             ref Byte bCounter)
@@ -203,15 +203,15 @@ namespace MCU_BTLDR
             List<Byte> lb = new List<byte>();
             int iMaximumDataSize;
 
-            iMaximumDataSize = abData.Count - iStart;
+            iMaximumDataSize = lbData.Count - iStart;
             // The last block may be shorter than the others. The padding step then fills it up to
             // the full block size.
-            if (iMaximumDataSize > giBDataSize) { iMaximumDataSize = giBDataSize; }
+            if (iMaximumDataSize > giBlockDataSize) { iMaximumDataSize = giBlockDataSize; }
 
             lb.Add(fCommandAndCounter(enumCommands.TransmitData,ref bCounter));
             lb.AddRange(fUshortToByteArray(usAdditionalInformation));
             for (int i = 0; i < iMaximumDataSize; i++)
-            { lb.Add(abData[iStart + i]); }
+            { lb.Add(lbData[iStart + i]); }
             fPaddingAndChecksum(ref lb);
             
             if (eTarget == enumTarget.CAN) { lb = fConvertToCanMessages(lb); }
