@@ -239,7 +239,7 @@ namespace MCU_BTLDR
             iPaddingPositions = giBlockSize - lb.Count - 1;
             for (int i = 0; i < iPaddingPositions; i++)
             {
-                lb.Add((byte)255);
+                lb.Add(255);
             }
             // The CRC is taken over every byte of the block that comes before it, padding
             // included.
@@ -489,7 +489,7 @@ namespace MCU_BTLDR
                         if (uiExpectedNextAddress == 0) { usFirstAddressOffset = usDataAddress; }
                         // The 16 bit address plus the count is kept in a uint, so a record that
                         // ends at 0x10000 does not wrap around.
-                        uiExpectedNextAddress = (uint)usDataAddress + (uint)bByteCount;
+                        uiExpectedNextAddress = (uint)usDataAddress + bByteCount;
 
                         //Add the data to existing binary
                         lbBinary.AddRange(lbData);
@@ -724,9 +724,9 @@ namespace MCU_BTLDR
         private UInt32 fTwoBytesToUint(List<Byte> lbData, int iStart)
         {
             UInt32 ui;
-            ui = (UInt32)(lbData[iStart]);
+            ui = lbData[iStart];
             ui <<= 8;
-            ui |= (UInt32)(lbData[iStart + 1]);
+            ui |= lbData[iStart + 1];
             return ui;
         }
 
